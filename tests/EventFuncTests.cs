@@ -37,6 +37,9 @@ namespace InstallLib.Tests
             return File.ReadAllText(S_LOG_PATH);
         }
 
+        /// <summary>
+        /// Files フォルダを持つ新しいインストール先を一時フォルダに作る。
+        /// </summary>
         private static string NewInstallFolder()
         {
             string strDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
