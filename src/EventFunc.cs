@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Configuration.Install;
 using System.IO;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 
 namespace InstallLib
@@ -304,11 +305,11 @@ namespace InstallLib
 
             using (Process p = Process.Start(psi))
             {
-                // Both streams are read to the end before WaitForExit. Waiting first could
-                // deadlock if icacls filled a redirected pipe buffer while it was not being
-                // drained.
+                // Both streams are read to the end before WaitForExit, stderr alongside stdout,
+                // so icacls never blocks on a full pipe buffer that is not being drained.
+                Task<string> errorTask = p.StandardError.ReadToEndAsync();
                 string outputText = p.StandardOutput.ReadToEnd();
-                string errorText = p.StandardError.ReadToEnd();
+                string errorText = errorTask.Result;
                 p.WaitForExit();
 
                 // The ExitCode is only logged. A non-zero code from icacls does not stop the

@@ -1,6 +1,9 @@
+using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace InstallLib.Tests
@@ -83,6 +86,37 @@ namespace InstallLib.Tests
             Assert.Contains("旧 SELECT_FIELD.XML は存在しないため削除不要: ", strLog);
             Assert.EndsWith("==== Commit 終了 ====\r\n", strLog);
             Directory.Delete(strDir, true);
+        }
+
+        [Fact]
+        public void Commit_RepairsScopeDespiteLargeIcaclsErrorOutput()
+        {
+            // Mono では CommonApplicationData が /usr/share、SystemDirectory が空なので PATH 上の
+            // icacls.exe が呼ばれる。再帰実行で多くのファイルが失敗したときのようにエラーを大量に出す。
+            string strScope = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SCOPE");
+            string strData = Path.Combine(strScope, "Dc_System4");
+            string strBin = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string strIcacls = Path.Combine(strBin, "icacls.exe");
+            string strPath = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(strData);
+            Directory.CreateDirectory(strBin);
+            File.WriteAllText(strIcacls, "#!/bin/sh\nyes 'Access is denied.' | head -n 20000 >&2\necho done\n");
+            Process.Start("chmod", "+x " + strIcacls).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", strBin + ":" + strPath);
+            try
+            {
+                Task<string> logTask = Task.Run(() => RunCommit(null));
+                Assert.True(logTask.Wait(TimeSpan.FromSeconds(30)), "icacls の出力待ちで Commit が止まった");
+                Assert.Contains("icacls \"" + strData + "\" /inheritance:e /remove:g *S-1-1-0 /T /C /Q -> ExitCode=0", logTask.Result);
+                Assert.EndsWith("==== Commit 終了 ====\r\n", logTask.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", strPath);
+                Directory.Delete(strScope, true);
+                Directory.Delete(strBin, true);
+            }
         }
     }
 }
