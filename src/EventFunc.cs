@@ -198,11 +198,11 @@ namespace InstallLib
 
             // Doubled backslashes are collapsed and any trailing one is trimmed before the path is
             // combined. For example, "C:\\App\\" becomes "C:\App\Files\SELECT_FIELD.XML".
-            string p = Path.Combine(sInstallFolder.Replace(@"\\", @"\").TrimEnd('\\'), @"Files\SELECT_FIELD.XML");
+            string strXmlPath = Path.Combine(sInstallFolder.Replace(@"\\", @"\").TrimEnd('\\'), @"Files\SELECT_FIELD.XML");
 
-            if (!File.Exists(p))
+            if (!File.Exists(strXmlPath))
             {
-                WriteLog("旧 SELECT_FIELD.XML は存在しないため削除不要: " + p);
+                WriteLog("旧 SELECT_FIELD.XML は存在しないため削除不要: " + strXmlPath);
                 return;
             }
 
@@ -210,15 +210,15 @@ namespace InstallLib
             {
                 // Setting the attributes to Normal clears a read-only flag, which would otherwise
                 // make File.Delete throw.
-                File.SetAttributes(p, FileAttributes.Normal);
+                File.SetAttributes(strXmlPath, FileAttributes.Normal);
             }
             catch (Exception)
             {
                 // 属性変更に失敗しても削除は続ける（削除権限の判定自体は削除呼出しで行われる）
             }
 
-            File.Delete(p);
-            WriteLog("旧 SELECT_FIELD.XML を削除した: " + p);
+            File.Delete(strXmlPath);
+            WriteLog("旧 SELECT_FIELD.XML を削除した: " + strXmlPath);
         }
 
         /// <summary>
